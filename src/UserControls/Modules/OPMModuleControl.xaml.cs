@@ -1,0 +1,13 @@
+namespace XNDashboard.UserControls.Modules
+{
+    public partial class OPMModuleControl : System.Windows.Controls.UserControl
+    {
+        /// <summary>
+        /// Plain UserControl, not a DeviceControl, so it has no pop-out message flag.
+        /// </summary>
+        public OPMModuleControl()
+        {
+            InitializeComponent();
+        }
+    }
+}
