@@ -24,8 +24,8 @@ namespace XNDashboard.Converters
             var resolution = (EResolution)values[2];
 
             int numChars;
-            // Non-Abs modes get one extra character of width.
-            if (readingMode == EReadingMode.Abs)
+            // Non-dBm modes get one extra character of width.
+            if (readingMode == EReadingMode.dBm)
                 numChars = 3;
             else
                 numChars = 4;
@@ -33,21 +33,21 @@ namespace XNDashboard.Converters
             int numDecimals = 0;
             switch (resolution)
             {
-                case EResolution.Hundredths_Of_A_Decibel:
+                case EResolution.Digits2:
                     numChars += 1;
                     numDecimals = 1;
                     break;
-                case EResolution.Thousandths_Of_A_Decibel:
+                case EResolution.Digits3:
                     numChars += 2;
                     numDecimals = 2;
                     break;
-                case EResolution.Ten_Thousandths_Of_A_Decibel:
+                case EResolution.Digits4:
                     numChars += 3;
                     numDecimals = 3;
                     break;
             }
 
-            // For example, Abs with thousandths gives "{0,5:F2}", so -3.456 shows as "-3.46".
+            // For example, dBm with Digits3 gives "{0,5:F2}", so -3.456 shows as "-3.46".
             var format = "{0," + numChars + ":F" + numDecimals + "}";
 
             // A missing reading shows "--" padded to the same width. The F specifier has no effect

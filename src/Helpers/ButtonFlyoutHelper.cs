@@ -1,6 +1,5 @@
 using ModernWpf.Controls;
 using ModernWpf.Controls.Primitives;
-using Cybevel.Core.Common;
 using System.Collections.Generic;
 using System.Data;
 using System.Windows;

@@ -38,12 +38,12 @@ namespace XNDashboard.Runners
                     try
                     {
                         var modulesStates = new List<ModuleStateUpdate>();
-                        // Modules are read by zero-based index, so entry i of the report is module
-                        // i.
+                        // Each module is read by its own Index (1-based on the SX8); entry i of the
+                        // report is module i.
                         for (int i = 0; i < osx.NumberOfModules; i++)
                         {
-                            var common = await osx.GetModuleCommonAsync(i, cancellationToken);
-                            var channel = await osx.GetModuleChannelAsync(i, cancellationToken);
+                            var common = await osx.GetModuleCommonAsync(osx.Modules[i].Index, cancellationToken);
+                            var channel = await osx.GetModuleChannelAsync(osx.Modules[i].Index, cancellationToken);
                             modulesStates.Add(new ModuleStateUpdate(common, channel));
                         }
 

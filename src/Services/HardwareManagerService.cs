@@ -14,12 +14,14 @@ namespace XNDashboard.Services
     internal class HardwareManagerService : IHardwareManagerService
     {
         private IHardwareDetectionService hardwareDetectionService;
+        private LegacyHardwareDetectionService legacyHardwareDetectionService;
         private List<IDevice> devices;
 
 
-        public HardwareManagerService(IHardwareDetectionService hardwareDetectionService)
+        public HardwareManagerService(IHardwareDetectionService hardwareDetectionService, LegacyHardwareDetectionService legacyHardwareDetectionService)
         {
             this.hardwareDetectionService = hardwareDetectionService;
+            this.legacyHardwareDetectionService = legacyHardwareDetectionService;
 
             devices = new List<IDevice>();
         }
@@ -62,12 +64,13 @@ namespace XNDashboard.Services
             });
 
             var detectDevicesTask = hardwareDetectionService.DetectHardwareAsync(EConnectionTypesToDetect.EthernetAndUsb);
+            var detectLegacyDevicesTask = legacyHardwareDetectionService.DetectHardwareAsync();
 
-            await Task.WhenAll(pingInitializedDevicesTask, detectDevicesTask);
+            await Task.WhenAll(pingInitializedDevicesTask, detectDevicesTask, detectLegacyDevicesTask);
 
             var stillConnectedDevices = await pingInitializedDevicesTask;
 
-            var newDevices = await detectDevicesTask;
+            var newDevices = (await detectDevicesTask).Concat(await detectLegacyDevicesTask);
 
             // Removal comes before merging so that a device that failed its ping but is found
             // again by detection comes back as the newly detected instance.
@@ -85,8 +88,8 @@ namespace XNDashboard.Services
         /// <summary>
         /// Looks for an existing device at the same address first and returns it with
         /// DeviceAlreadyExists without probing the network. IPAddress.Parse throws on text that is
-        /// not an IP address. A detected device is returned to the caller but not added to Devices
-        /// here.
+        /// not an IP address. A detected device is also added to Devices, so that a refresh keeps it
+        /// while it is connected and a second add of its address finds it.
         /// </summary>
         public async Task<AddDeviceManuallyResult> AddDeviceManuallyAsync(string ipAddress)
         {
@@ -106,6 +109,7 @@ namespace XNDashboard.Services
                 if (detected)
                 {
                     status = EAddDeviceManuallyStatus.Success;
+                    devices.Add(device);
                 }
             }
 

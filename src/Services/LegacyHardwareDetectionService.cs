@@ -1,7 +1,5 @@
 using CommunicationsLib;
 using Hardware.Generators.Attributes;
-using Cybevel.Hardware.Connections.General;
-using Cybevel.Hardware.Connections.USBTMC;
 using Cybevel.Hardware.Devices.General;
 using Cybevel.Hardware.Services;
 using System;

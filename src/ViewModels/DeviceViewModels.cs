@@ -17,7 +17,7 @@ using System.Windows.Controls;
 namespace XNDashboard.ViewModels
 {
     /// <summary>
-    /// Pairs a reading mode with its column caption. The mW mode is captioned in dBm.
+    /// Pairs a reading mode with its column caption.
     /// </summary>
     internal class ReadingModeViewModel
     {
@@ -28,10 +28,10 @@ namespace XNDashboard.ViewModels
             // A mode not listed here leaves Text null.
             switch (ReadingMode)
             {
-                case EReadingMode.mW:
+                case EReadingMode.dBm:
                     Text = "Power (dBm)";
                     break;
-                case EReadingMode.W:
+                case EReadingMode.Watt:
                     Text = "Power (W)";
                     break;
                 case EReadingMode.dB:
@@ -45,8 +45,7 @@ namespace XNDashboard.ViewModels
     }
 
     /// <summary>
-    /// Pairs a resolution with the step it displays: High shows 0.1 and Low shows 0.001, so a
-    /// higher level means fewer decimals.
+    /// Pairs a resolution with the step it displays: Digits2 shows 0.1 and Digits4 shows 0.001.
     /// </summary>
     internal class ResolutionViewModel
     {
@@ -57,13 +56,13 @@ namespace XNDashboard.ViewModels
             // A resolution not listed here leaves Text null.
             switch (Resolution)
             {
-                case EResolution.High:
+                case EResolution.Digits2:
                     Text = "0.1";
                     break;
-                case EResolution.Medium:
+                case EResolution.Digits3:
                     Text = "0.01";
                     break;
-                case EResolution.Low:
+                case EResolution.Digits4:
                     Text = "0.001";
                     break;
             }

@@ -207,7 +207,7 @@ namespace XNDashboard.ViewModels
                             IsManuallyAddingDevice = true;
                             var addDeviceManuallyResult = await hardwareManagerService.AddDeviceManuallyAsync(AddManualDeviceIPAddress);
 
-                            if (addDeviceManuallyResult.Status == EAddDeviceManuallyStatus.DeviceDetected)
+                            if (addDeviceManuallyResult.Status == EAddDeviceManuallyStatus.Success)
                             {
                                 var hardware = addDeviceManuallyResult.Device;
 

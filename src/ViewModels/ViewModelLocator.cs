@@ -42,6 +42,7 @@ namespace XNDashboard.ViewModels
             services.AddSingleton<MainPage>();
             //Register the services
             services.AddSingleton<IHardwareDetectionService, HardwareDetectionService>();
+            services.AddSingleton<LegacyHardwareDetectionService>();
             // Registered as singletons, so every consumer of these interfaces shares one instance
             // for the life of the container.
             services.AddSingleton<IHardwareManagerService, HardwareManagerService>();

@@ -144,6 +144,12 @@ namespace XNDashboard.Hardware.Legacy
             IsInitialized = true;
         }
 
+        /// <summary>
+        /// Re-reads what InitializeAsync reads: firmware, command-set support and the modules.
+        /// </summary>
+        [GenerateSyncMethod]
+        public Task RefreshAsync() => InitializeAsync();
+
         public override void Uninitialize()
         {
             try

@@ -1,8 +1,8 @@
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Santec.Core.Presentation;
-using Santec.Core.ViewModel;
-using Santec.Hardware.Devices.General;
+using Cybevel.Core.Presentation;
+using Cybevel.Core.ViewModel;
+using Cybevel.Hardware.Devices.General;
 using System;
 using System.Net;
 using System.Threading.Tasks;

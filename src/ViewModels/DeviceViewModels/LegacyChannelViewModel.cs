@@ -68,7 +68,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
                 // refreshes even without a change.
                 if (IsActiveChannel == value)
                 {
-                    NotifyPropertyChanged(nameof(IsActive));
+                    NotifyPropertyChanged(nameof(IsActiveChannel));
                 }
                 else
                 {

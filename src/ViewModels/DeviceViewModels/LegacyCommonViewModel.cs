@@ -69,7 +69,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
                 // refreshes even without a change.
                 if (IsActiveCommon == value)
                 {
-                    NotifyPropertyChanged(nameof(IsActive));
+                    NotifyPropertyChanged(nameof(IsActiveCommon));
                 }
                 else
                 {

@@ -1,5 +1,5 @@
-using Santec.Core.Presentation;
-using Santec.Hardware.Devices.ReturnLoss;
+using Cybevel.Core.Presentation;
+using Cybevel.Hardware.Devices.ReturnLoss;
 using System.Threading.Tasks;
 using XNDashboard.Services;
 

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
-using Santec.Core.Presentation;
+using Cybevel.Core.Presentation;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -53,7 +53,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
         protected override int ModuleStartIndex => 1; // Module BS-SW Module Starts at 1
         public bool IsGPIBConnection => sx8.IsGPIBConnection;
         public bool HasCommandSetSupport => sx8.HasCommandSetSupport;
-        public Santec.Version FirmwareVersion => sx8.FirmwareVersion;
+        public Cybevel.Version FirmwareVersion => sx8.FirmwareVersion;
         public bool EnteringNewAddress
         {
             get => enteringNewAddress;

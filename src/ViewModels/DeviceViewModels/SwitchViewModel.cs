@@ -1,8 +1,8 @@
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Santec.Core.Presentation;
-using Santec.Hardware.Devices.Switching;
-using Santec.Hardware.Devices.Modular.Modules.Switching;
+using Cybevel.Core.Presentation;
+using Cybevel.Hardware.Devices.Switching;
+using Cybevel.Hardware.Devices.Modular.Modules.Switching;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -193,7 +193,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
                 //      hardwareLock, with OSXRunner, then whatever operation is faster will happen first.
                 //      In this case it is likely that Connect and Refresh will occur before the Monitoring,
                 //      B/C Connect and Refresh run at button press instead at period interval
-                // Note 4: This should be fine as Santec.Hardware's OSX* and SPM* wrappers automatically
+                // Note 4: This should be fine as Cybevel.Hardware's OSX* and SPM* wrappers automatically
                 //      close outstanding OPEN commands when making a new query except for the OPSW and
                 //      OPSC commands.
                 monitorTask = osxRunner.MonitorSwitchModulesAsync(switchDevice, exceptionProgress, moduleStatesProgress, cancellationTokenSource.Token);

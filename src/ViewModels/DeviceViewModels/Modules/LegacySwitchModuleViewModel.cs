@@ -1,9 +1,9 @@
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Santec.Core.Presentation;
-using Santec.Core.ViewModel;
-using Santec.Hardware.Devices.Modular.Modules.Switching;
-using Santec.Hardware.Devices.Switching;
+using Cybevel.Core.Presentation;
+using Cybevel.Core.ViewModel;
+using Cybevel.Hardware.Devices.Modular.Modules.Switching;
+using Cybevel.Hardware.Devices.Switching;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;

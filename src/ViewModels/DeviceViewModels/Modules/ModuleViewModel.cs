@@ -1,6 +1,6 @@
-using Santec.Core.Presentation;
-using Santec.Core.ViewModel;
-using Santec.Hardware.Devices.Modular.Modules;
+using Cybevel.Core.Presentation;
+using Cybevel.Core.ViewModel;
+using Cybevel.Hardware.Devices.Modular.Modules;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

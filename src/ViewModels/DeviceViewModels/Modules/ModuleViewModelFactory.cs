@@ -1,10 +1,10 @@
-using Santec.Core.Presentation;
-using Santec.Hardware.Devices.Modular.Modules;
-using Santec.Hardware.Devices.Modular.Modules.Attenuation;
-using Santec.Hardware.Devices.Modular.Modules.Polarization;
-using Santec.Hardware.Devices.Modular.Modules.Power;
-using Santec.Hardware.Devices.Modular.Modules.Source;
-using Santec.Hardware.Devices.Modular.Modules.Switching;
+using Cybevel.Core.Presentation;
+using Cybevel.Hardware.Devices.Modular.Modules;
+using Cybevel.Hardware.Devices.Modular.Modules.Attenuation;
+using Cybevel.Hardware.Devices.Modular.Modules.Polarization;
+using Cybevel.Hardware.Devices.Modular.Modules.Power;
+using Cybevel.Hardware.Devices.Modular.Modules.Source;
+using Cybevel.Hardware.Devices.Modular.Modules.Switching;
 using System;
 using System.Threading;
 using XNDashboard.ViewModels.DeviceViewModels.Modules;

@@ -1,8 +1,8 @@
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Santec.Core.Presentation;
-using Santec.Core.ViewModel;
-using Santec.Hardware.Devices.Modular.Modules.Attenuation;
+using Cybevel.Core.Presentation;
+using Cybevel.Core.ViewModel;
+using Cybevel.Hardware.Devices.Modular.Modules.Attenuation;
 using System.Threading;
 using System.Threading.Tasks;
 using XNDashboard.Messages;

@@ -1,9 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Santec.Core.Presentation;
-using Santec.Core.ViewModel;
-using Santec.Hardware.Devices.Modular.Modules;
+using Cybevel.Core.Presentation;
+using Cybevel.Core.ViewModel;
+using Cybevel.Hardware.Devices.Modular.Modules;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

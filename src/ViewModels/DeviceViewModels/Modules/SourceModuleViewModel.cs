@@ -1,8 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Santec.Core.Presentation;
-using Santec.Hardware.Devices.Modular.Modules.Source;
+using Cybevel.Core.Presentation;
+using Cybevel.Hardware.Devices.Modular.Modules.Source;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;

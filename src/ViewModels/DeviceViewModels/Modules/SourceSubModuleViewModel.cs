@@ -270,7 +270,7 @@ internal class SourceSubModuleViewModel : ModuleViewModel, IModuleWithSettings<S
     private void HandleModuleOperationStartedMessage(ModuleOperationStartedMessage message)
     {
         // Operations on the parent module also mark this submodule busy.
-        if ((message.Module == parent) || (message.Module == sourceSubModule))
+        if ((message.Module == parentModule) || (message.Module == sourceSubModule))
         {
             ModuleOperationInProgress = true;
         }
@@ -278,7 +278,7 @@ internal class SourceSubModuleViewModel : ModuleViewModel, IModuleWithSettings<S
 
     private void HandleModuleOperationFinishedMessage(ModuleOperationFinishedMessage message)
     {
-        if ((message.Module == parent) || (message.Module == sourceSubModule))
+        if ((message.Module == parentModule) || (message.Module == sourceSubModule))
         {
             ModuleOperationInProgress = false;
         }
@@ -286,7 +286,7 @@ internal class SourceSubModuleViewModel : ModuleViewModel, IModuleWithSettings<S
 
     private void HandleModuleOperationErrorMessage(ModuleOperationErrorMessage message)
     {
-        if ((message.Module == parent) || (message.Module == sourceSubModule))
+        if ((message.Module == parentModule) || (message.Module == sourceSubModule))
         {
             ModuleOperationInProgress = false;
         }
