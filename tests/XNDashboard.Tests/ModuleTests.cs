@@ -10,7 +10,6 @@ using Cybevel.Hardware.Devices.Modular.Modules;
 using Cybevel.Hardware.Devices.Modular.Modules.Attenuation;
 using Cybevel.Hardware.Devices.Modular.Modules.Polarization;
 using Cybevel.Hardware.Devices.Modular.Modules.Source;
-using Cybevel.Hardware.Devices.Modular.Modules.Switching;
 using Cybevel.Hardware.Devices.Polarization;
 using Cybevel.Hardware.Devices.Power;
 using Cybevel.Hardware.Devices.Source;
