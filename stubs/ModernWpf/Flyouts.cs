@@ -2,9 +2,9 @@
 // is shown at, and a button that carries one through FlyoutService opens it when clicked.
 using System;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
+using ModernWpf.Controls;
 using ModernWpf.Controls.Primitives;
 
 namespace ModernWpf.Controls.Primitives
@@ -16,20 +16,20 @@ namespace ModernWpf.Controls.Primitives
         public event EventHandler<object> Opened;
         public event EventHandler<object> Closed;
 
-        protected abstract UIElement CreatePresenter();
+        protected abstract FlyoutPresenter CreatePresenter();
 
         public void ShowAt(FrameworkElement placementTarget)
         {
             if (popup != null && popup.IsOpen)
                 return;
 
-            var presenter = (FrameworkElement)CreatePresenter();
+            var presenter = CreatePresenter();
             // The content is not in the target's tree, so it takes the target's data context.
             presenter.DataContext = placementTarget.DataContext;
             popup = new Popup { Child = presenter, PlacementTarget = placementTarget, Placement = PlacementMode.Bottom, StaysOpen = false };
             popup.Closed += (s, e) =>
             {
-                ((FlyoutPresenter)popup.Child).Content = null;
+                presenter.Content = null;
                 Closed?.Invoke(this, null);
             };
             popup.IsOpen = true;
@@ -68,6 +68,6 @@ namespace ModernWpf.Controls
     {
         public UIElement Content { get; set; }
 
-        protected override UIElement CreatePresenter() => new FlyoutPresenter { Content = Content };
+        protected override FlyoutPresenter CreatePresenter() => new FlyoutPresenter { Content = Content };
     }
 }

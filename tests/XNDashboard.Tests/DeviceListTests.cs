@@ -63,25 +63,6 @@ namespace XNDashboard.Tests
             }
         }
 
-        private static async Task ConnectAsync(params DeviceViewModel[] devices)
-        {
-            foreach (var device in devices)
-            {
-                device.ConnectCommand.Execute(null);
-                await Ui.WaitUntil(() => device.IsConnected && !device.IsBusy);
-            }
-        }
-
-        // Also stops the monitors, which otherwise keep polling after the test.
-        private static async Task DisconnectAsync(params DeviceViewModel[] devices)
-        {
-            foreach (var device in devices)
-            {
-                device.DisconnectCommand.Execute(null);
-                await Ui.WaitUntil(() => device.IsNotConnected && !device.IsBusy);
-            }
-        }
-
         [Fact]
         public void StartupConnectsTheStationsDevicesAndNavigationListsTheSupportedOnes() => Ui.Run(async () =>
         {
@@ -106,7 +87,7 @@ namespace XNDashboard.Tests
             var opmViewModel = main.Hardware.Devices.OfType<ModuleControllerViewModel>().Single(d => d.Device == opm);
             Assert.True(opmViewModel.IsConnected);
             Assert.Equal(2, opmViewModel.Modules.OfType<OPMModuleViewModel>().Count());
-            await DisconnectAsync(opmViewModel);
+            await Connection.DisconnectAsync(opmViewModel);
         });
 
         [Fact]
@@ -117,12 +98,12 @@ namespace XNDashboard.Tests
             Assert.Equal(5, station.Hardware.Devices.Count);
             var opm = station.Listed<IOPM>();
             var ova = station.Listed<IOVA>();
-            await ConnectAsync(opm);
+            await Connection.ConnectAsync(opm);
 
             // A switch added by IP, then disconnected, is no longer found by the next refresh.
             await station.AddAsync("127.0.0.60");
             var lost = station.Hardware.SelectedDevice;
-            await DisconnectAsync(lost);
+            await Connection.DisconnectAsync(lost);
             station.Settings.AddDeviceToStation(lost.SerialNumber);
             station.Hardware.SelectedDevice = ova;
 
@@ -134,7 +115,7 @@ namespace XNDashboard.Tests
             Assert.True(opm.IsConnected);
             Assert.Same(ova, station.Hardware.SelectedDevice);
             Assert.Equal(5, station.Hardware.Devices.Count);
-            await DisconnectAsync(opm);
+            await Connection.DisconnectAsync(opm);
         });
 
         [Fact]
@@ -157,7 +138,7 @@ namespace XNDashboard.Tests
             Assert.Same(added, station.Hardware.SelectedDevice);
             Assert.Equal(6, station.Hardware.Devices.Count);
             Assert.Empty(station.Dialogs.Messages);
-            await DisconnectAsync(added, osx);
+            await Connection.DisconnectAsync(added, osx);
         });
 
         [Fact]
@@ -187,7 +168,7 @@ namespace XNDashboard.Tests
             var errors = new List<ErrorMessage>();
             WeakReferenceMessenger.Default.Register<ErrorMessage>(errors, (r, m) => ((List<ErrorMessage>)r).Add(m));
 
-            await ConnectAsync(xcs);
+            await Connection.ConnectAsync(xcs);
 
             Assert.True(xcs.Device.IsInitialized);
             Assert.Equal((xcs.Address, "1.2.0"), (xcs.IPAddress, xcs.FirmwareVersion));
@@ -203,7 +184,7 @@ namespace XNDashboard.Tests
             Assert.Equal(EPolarizationState.V, ((PolarizationControllerModuleViewModel)xcs.Modules[0]).ActiveState);
             Assert.Equal(2, xcs.Modules.Count);
 
-            await DisconnectAsync(xcs);
+            await Connection.DisconnectAsync(xcs);
             await Task.Delay(50);
 
             Assert.False(xcs.Device.IsInitialized);
@@ -233,7 +214,7 @@ namespace XNDashboard.Tests
             var station = new Station();
             await station.RefreshAsync();
             var (osx, ova, opm) = (station.Listed<IOSX>(), station.Listed<IOVA>(), station.Listed<IOPM>());
-            await ConnectAsync(osx, ova, opm);
+            await Connection.ConnectAsync(osx, ova, opm);
 
             var switchModule = ((IOSX)osx.Device).Modules[1];
             await switchModule.ChangeChannelAsync(3);
@@ -251,7 +232,7 @@ namespace XNDashboard.Tests
             // 10 µW at -20 dBm.
             await Ui.WaitUntil(() => detectorViewModel.ReadingModeUnit == "µW" && Math.Abs(detectorViewModel.CurrentValue.Value - 10) < 1e-3);
             Assert.True(switchViewModel.Channels[3].IsActiveChannel);
-            await DisconnectAsync(osx, ova, opm);
+            await Connection.DisconnectAsync(osx, ova, opm);
         });
     }
 }

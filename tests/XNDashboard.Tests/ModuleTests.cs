@@ -38,16 +38,14 @@ namespace XNDashboard.Tests
             instrument ??= (await new HardwareDetectionService().DetectHardwareAsync()).OfType<T>().First();
             var dialogs = new RecordingDialogService();
             var controller = new ModuleControllerViewModel(instrument, null, dialogs);
-            controller.ConnectCommand.Execute(null);
-            await Ui.WaitUntil(() => controller.IsConnected && !controller.IsBusy);
+            await Connection.ConnectAsync(controller);
             try
             {
                 await body(controller, instrument, dialogs);
             }
             finally
             {
-                controller.DisconnectCommand.Execute(null);
-                await Ui.WaitUntil(() => controller.IsNotConnected && !controller.IsBusy);
+                await Connection.DisconnectAsync(controller);
             }
         });
 

@@ -30,16 +30,8 @@ namespace XNDashboard.Tests
         private static async Task<SX8ViewModel> ConnectAsync(RecordingDialogService dialogs)
         {
             var sx8 = await DetectAsync(dialogs);
-            sx8.ConnectCommand.Execute(null);
-            await Ui.WaitUntil(() => sx8.IsConnected && !sx8.IsBusy);
+            await Connection.ConnectAsync(sx8);
             return sx8;
-        }
-
-        // Disconnecting stops the monitor, which otherwise keeps polling the bus.
-        private static async Task DisconnectAsync(SX8ViewModel sx8)
-        {
-            sx8.DisconnectCommand.Execute(null);
-            await Ui.WaitUntil(() => sx8.IsNotConnected && !sx8.IsBusy);
         }
 
         private static async Task ChangeAddressAsync(SX8ViewModel sx8, string address)
@@ -56,8 +48,7 @@ namespace XNDashboard.Tests
             var sx8 = await DetectAsync(dialogs);
             Assert.Equal(("80001", "5", false), (sx8.SerialNumber, sx8.Address, sx8.IsConnected));
 
-            sx8.ConnectCommand.Execute(null);
-            await Ui.WaitUntil(() => sx8.IsConnected && !sx8.IsBusy);
+            await Connection.ConnectAsync(sx8);
 
             Assert.Equal(new[] { 1, 2 }, sx8.Modules.Select(m => m.Index));
             // Channel 0 (none) to the module's last channel.
@@ -66,7 +57,7 @@ namespace XNDashboard.Tests
             Assert.True(sx8.HasCommandSetSupport);
             Assert.Equal(ECommandSet.SX, sx8.CommandSet);
             Assert.Empty(dialogs.Errors);
-            await DisconnectAsync(sx8);
+            await Connection.DisconnectAsync(sx8);
         });
 
         [Fact]
@@ -83,7 +74,7 @@ namespace XNDashboard.Tests
             // Moved behind the view model's back, as from the front panel.
             await device.ChangeModuleChannelAsync(2, 4);
             await Ui.WaitUntil(() => module.ActiveChannel == 4);
-            await DisconnectAsync(sx8);
+            await Connection.DisconnectAsync(sx8);
         });
 
         [Fact]
@@ -100,7 +91,7 @@ namespace XNDashboard.Tests
             await ChangeAddressAsync(sx8, "5");
             Assert.Equal(5, sx8.GPIBAddress);
             Assert.Empty(dialogs.Errors);
-            await DisconnectAsync(sx8);
+            await Connection.DisconnectAsync(sx8);
         });
 
         [Fact]
@@ -117,7 +108,7 @@ namespace XNDashboard.Tests
             await ChangeAddressAsync(sx8, "31");
             Assert.Equal(new[] { "Could not change GPIB address." }, dialogs.Errors);
             Assert.Equal((5, "5", false), (sx8.GPIBAddress, sx8.Address, sx8.HasErrors));
-            await DisconnectAsync(sx8);
+            await Connection.DisconnectAsync(sx8);
         });
 
         [Fact]
@@ -127,8 +118,7 @@ namespace XNDashboard.Tests
             // Support is known only once the firmware has been read.
             Assert.False(sx8.ChangeCommandSetCommand.CanExecute(ECommandSet.SBSC));
 
-            sx8.ConnectCommand.Execute(null);
-            await Ui.WaitUntil(() => sx8.IsConnected && !sx8.IsBusy);
+            await Connection.ConnectAsync(sx8);
             Assert.True(sx8.ChangeCommandSetCommand.CanExecute(ECommandSet.SBSC));
 
             foreach (var commandSet in new[] { ECommandSet.SBSC, ECommandSet.SX })
@@ -138,7 +128,7 @@ namespace XNDashboard.Tests
                 Assert.Equal(commandSet, sx8.CommandSet);
                 Assert.Equal(commandSet, ((ISX8)sx8.Device).GetCommandSet());
             }
-            await DisconnectAsync(sx8);
+            await Connection.DisconnectAsync(sx8);
         });
 
         [Fact]

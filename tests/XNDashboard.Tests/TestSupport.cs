@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Cybevel.Core.Presentation;
+using XNDashboard.ViewModels.DeviceViewModels;
 using Xunit;
 
 // The view models share the default messenger, so tests run one at a time.
@@ -91,6 +92,31 @@ namespace XNDashboard.Tests
                 if (DateTime.UtcNow > deadline)
                     throw new TimeoutException("The condition was not met in time.");
                 await Task.Delay(10);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Connects and disconnects devices through their commands, as their panels' buttons do.
+    /// </summary>
+    internal static class Connection
+    {
+        public static async Task ConnectAsync(params DeviceViewModel[] devices)
+        {
+            foreach (var device in devices)
+            {
+                device.ConnectCommand.Execute(null);
+                await Ui.WaitUntil(() => device.IsConnected && !device.IsBusy);
+            }
+        }
+
+        // Also stops the monitors, which otherwise keep polling after the test.
+        public static async Task DisconnectAsync(params DeviceViewModel[] devices)
+        {
+            foreach (var device in devices)
+            {
+                device.DisconnectCommand.Execute(null);
+                await Ui.WaitUntil(() => device.IsNotConnected && !device.IsBusy);
             }
         }
     }
