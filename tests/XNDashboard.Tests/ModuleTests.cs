@@ -265,6 +265,21 @@ namespace XNDashboard.Tests
         });
 
         [Fact]
+        public void TypingSourceSettingsReQueriesApply() => Run<IXCS>((controller, xcs, dialogs) =>
+        {
+            // The second source has no temperature control, so its settings load without a temperature.
+            var sub = controller.Modules.OfType<SourceModuleViewModel>().Single().SubModules[1];
+            sub.ChangeSettingsCommand.Execute(null);
+            var settings = (NewSourceModuleSettingsViewModel)sub.NewSettings;
+            var canApply = new List<bool>();
+            settings.ApplySettingsCommand.CanExecuteChanged += (_, _) => canApply.Add(settings.ApplySettingsCommand.CanExecute(null));
+            settings.Power = "40";
+            settings.Temperature = "25";
+            Assert.Equal(new[] { false, true }, canApply);
+            return Task.CompletedTask;
+        });
+
+        [Fact]
         public void SourcePowerIsValidatedAndSetInDbmOnAnXallXTMContinuousModule()
         {
             var xcs = new SimulatedDeviceFactory().CreateSimulatedXCS("30000001", new List<IModuleInformation>

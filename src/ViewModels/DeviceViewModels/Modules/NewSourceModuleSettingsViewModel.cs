@@ -70,6 +70,7 @@ internal class NewSourceModuleSettingsViewModel : NewSettingsViewModel<SourceSub
             power = Regex.Replace(value, @"[^.0-9\s]", "");
             ValidatePower();
             OnPropertyChanged();
+            ApplySettingsCommand.NotifyCanExecuteChanged();
         }
     }
 
@@ -91,6 +92,7 @@ internal class NewSourceModuleSettingsViewModel : NewSettingsViewModel<SourceSub
             temperature = value;
             ValidateTemperature();
             OnPropertyChanged();
+            ApplySettingsCommand.NotifyCanExecuteChanged();
         }
     }
 
