@@ -105,8 +105,9 @@ namespace XNDashboard.Helpers
         }
 
         /// <summary>
-        /// The first coercion for each flyout records its button and applies the value at once, so
-        /// the event handlers above get wired before any change notification arrives.
+        /// The first coercion for each flyout records its button and wires the closed-state
+        /// handlers at once, before any change notification arrives; a change to true then opens
+        /// the flyout through OnIsOpenChanged.
         /// </summary>
         private static object OnCoerceValue(DependencyObject d, object baseValue)
         {
@@ -118,7 +119,7 @@ namespace XNDashboard.Helpers
                 if (!flyoutButtonMap.ContainsKey(flyout))
                 {
                     flyoutButtonMap.Add(flyout, button);
-                    OnIsOpenChanged(button, new DependencyPropertyChangedEventArgs(IsOpenProperty, false, baseValue));
+                    OnIsOpenChanged(button, new DependencyPropertyChangedEventArgs(IsOpenProperty, false, false));
                 }
             }
 

@@ -42,7 +42,20 @@ namespace XNDashboard.Services
                         Address = addresses[i],
                         Open = true
                     };
-                    var response = com.Query("*IDN?");
+                    string response;
+                    try
+                    {
+                        response = com.Query("*IDN?");
+                    }
+                    catch (Exception)
+                    {
+                        // As on the serial ports below, a failed query counts as an empty reply.
+                        response = string.Empty;
+                    }
+                    finally
+                    {
+                        com.Open = false;
+                    }
 
                     // Keeps the third comma-separated field of the reply, the text between its
                     // second and third commas. For example "A,SX8,1234,1.0" gives "1234". A reply

@@ -22,24 +22,25 @@ namespace XNDashboard.Services
         }
 
         /// <summary>
-        /// Throws KeyNotFoundException if the view model has not been popped out.
+        /// Does nothing if the view model's window is no longer open, for example after the user
+        /// closed it.
         /// </summary>
         public void PopIn(ViewModelBase viewModel)
         {
-            popOutWindowDictionary[viewModel].Close();
-
-            popOutWindowDictionary.Remove(viewModel);
+            if (popOutWindowDictionary.Remove(viewModel, out var window))
+                window.Close();
         }
 
         /// <summary>
         /// Adding a view model that is already popped out throws before a second window is shown.
-        /// The window that was created is then never shown.
+        /// The window that was created is then never shown. Closing the window drops its entry.
         /// </summary>
         public void PopOut(ViewModelBase viewModel)
         {
             var window = viewLocatorService.CreateAndBindWindowForViewModel(viewModel);
 
             popOutWindowDictionary.Add(viewModel, window);
+            window.Closed += (sender, e) => popOutWindowDictionary.Remove(viewModel);
 
             window.Show();
         }

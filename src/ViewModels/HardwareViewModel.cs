@@ -119,7 +119,7 @@ namespace XNDashboard.ViewModels
             {
                 SetProperty(ref selectedDevice, value);
                 // The message is sent on every assignment, even when the same device is set again.
-                Messenger.Send(new SelectedDeviceChangedMessage(SelectedDevice.Device));
+                Messenger.Send(new SelectedDeviceChangedMessage(SelectedDevice?.Device));
             }
         }
 
@@ -246,9 +246,9 @@ namespace XNDashboard.ViewModels
                             }
                             else if (addDeviceManuallyResult.Status == EAddDeviceManuallyStatus.DeviceAlreadyExists)
                             {
-                                // Matched by serial number only. First requires the device to
-                                // already be present in Devices.
-                                deviceViewModel = Devices.First(i => i.SerialNumber == addDeviceManuallyResult.Device.SerialNumber);
+                                // Matched by serial number only. A known device with no view model,
+                                // such as an RLM, ends with nothing selected.
+                                deviceViewModel = Devices.FirstOrDefault(i => i.SerialNumber == addDeviceManuallyResult.Device.SerialNumber);
                             }
 
                             // Only Failure shows the dialog. A detected but unsupported device

@@ -17,7 +17,7 @@ namespace XNDashboard.Windows
 
         /// <summary>
         /// Closing the window by hand embeds the device again, as its Embed button does. This runs
-        /// after the close, so PopIn meets an already closed window.
+        /// after the close, when the pop-out service has already dropped the window.
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {

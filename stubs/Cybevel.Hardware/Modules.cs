@@ -134,6 +134,9 @@ namespace Cybevel.Hardware.Devices.Modular.Modules.Source
     {
         public Task<double> GetTemperatureAsync(CancellationToken cancellationToken = default) =>
             ReadAsync(() => State == ESourceState.On ? temperature : 22, cancellationToken);
+
+        public Task SetTemperatureAsync(double setTemperature, CancellationToken cancellationToken = default) =>
+            WriteAsync(() => temperature = setTemperature, cancellationToken);
     }
 
     public class SimulatedSourceModuleInformation : IModuleInformation

@@ -115,6 +115,9 @@ namespace XNDashboard.Tests
             Assert.True(opm.IsConnected);
             Assert.Same(ova, station.Hardware.SelectedDevice);
             Assert.Equal(5, station.Hardware.Devices.Count);
+            // The list clears the selection when the selected device leaves it.
+            station.Hardware.SelectedDevice = null;
+            Assert.Null(station.Hardware.SelectedDevice);
             await Connection.DisconnectAsync(opm);
         });
 
@@ -137,6 +140,11 @@ namespace XNDashboard.Tests
             await station.AddAsync("127.0.0.60");
             Assert.Same(added, station.Hardware.SelectedDevice);
             Assert.Equal(6, station.Hardware.Devices.Count);
+
+            // A known instrument that the list does not show, the RLM, is neither added nor selected.
+            await station.AddAsync(station.Manager.Devices.OfType<IRLM>().Single().Address);
+            Assert.Same(added, station.Hardware.SelectedDevice);
+            Assert.True(station.Hardware.AddDeviceManuallyCommand.CanExecute(null));
             Assert.Empty(station.Dialogs.Messages);
             await Connection.DisconnectAsync(added, osx);
         });

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,6 +17,9 @@ using Cybevel.Hardware.Devices.Source;
 using Cybevel.Hardware.Devices.Switching;
 using Cybevel.Hardware.Services;
 using Cybevel.Hardware.Simulation;
+using CommunityToolkit.Mvvm.Messaging;
+using XNDashboard.Messages;
+using XNDashboard.Runners.State;
 using XNDashboard.ViewModels.DeviceViewModels;
 using XNDashboard.ViewModels.DeviceViewModels.Modules;
 using Xunit;
@@ -70,6 +74,20 @@ namespace XNDashboard.Tests
         });
 
         [Fact]
+        public void AModuleOperationBeforeTheFirstRefreshMarksTheControllerBusy() => Ui.Run(async () =>
+        {
+            var osx = (await new HardwareDetectionService().DetectHardwareAsync()).OfType<IOSX>().First();
+            var controller = new ModuleControllerViewModel(osx, null, new RecordingDialogService());
+            await osx.InitializeAsync();
+
+            WeakReferenceMessenger.Default.Send(new ModuleOperationStartedMessage(osx.Modules[0], EModuleOperation.ChangingChannel));
+            Assert.True(controller.IsBusy);
+            WeakReferenceMessenger.Default.Send(new ModuleOperationFinishedMessage(osx.Modules[0], EModuleOperation.ChangingChannel));
+            Assert.False(controller.IsBusy);
+            osx.Uninitialize();
+        });
+
+        [Fact]
         public void ModuleCommandRefusedByTheInstrumentShowsAnErrorAndEndsTheOperation() => Run<IOSX>(async (controller, osx, dialogs) =>
         {
             var oneByEight = (SwitchModuleViewModel)controller.Modules[0];
@@ -87,6 +105,7 @@ namespace XNDashboard.Tests
         {
             var attenuator = controller.Modules.OfType<AttenuatorModuleViewModel>().Single();
             var module = (IAttenuatorModule)ova.Modules[0];
+            Assert.Equal((module.MinimumWavelength, module.MaximumWavelength), (attenuator.MinimumWavelength, attenuator.MaximumWavelength));
             await Ui.WaitUntil(() => attenuator.CurrentAttenuation != null);
 
             await attenuator.AttenuateCommand.ExecuteAsync(2.5);
@@ -230,6 +249,8 @@ namespace XNDashboard.Tests
         [Fact]
         public void SourceModuleSwitchesAllSourcesTogglesOneAndAppliesItsPower() => Run<IXCS>(async (controller, xcs, dialogs) =>
         {
+            // The entries are read alike under a culture with a decimal comma.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             var source = controller.Modules.OfType<SourceModuleViewModel>().Single();
             var module = (SourceModuleWithCaseTemperature)xcs.Modules[controller.Modules.IndexOf(source)];
             var first = source.SubModules[0];
@@ -257,10 +278,14 @@ namespace XNDashboard.Tests
             var settings = (NewSourceModuleSettingsViewModel)first.NewSettings;
             Assert.Equal("50", settings.Power);
             settings.Power = "42.5";
+            settings.Temperature = "30";
             Assert.True(settings.ApplySettingsCommand.CanExecute(null));
             await settings.ApplySettingsCommand.ExecuteAsync(null);
             Assert.Equal(42.5, await module.Sources[0].GetPowerLevelAsync());
+            Assert.Equal(30, await ((SourceSubModuleWithTemperatureControl)module.Sources[0]).GetTemperatureAsync());
             Assert.Equal(42.5, first.PowerLevel);
+            first.ChangeSettingsCommand.Execute(null);
+            Assert.Equal(("42.5", "30"), (settings.Power, settings.Temperature));
             Assert.Empty(dialogs.Errors);
         });
 
@@ -297,7 +322,7 @@ namespace XNDashboard.Tests
                 foreach (var (power, error) in new[]
                 {
                     ("dBm", "PowerLevel is required."), ("22.125", "PowerLevel must have a maximum of two decimal places"),
-                    ("2.2.5", "PowerLevel must be a number."), ("100.5", "PowerLevel out of range."),
+                    ("2.2.5", "PowerLevel must be a number."), ("100.5", "PowerLevel out of range."), ("25", "PowerLevel out of range."),
                 })
                 {
                     settings.Power = power;
@@ -313,6 +338,12 @@ namespace XNDashboard.Tests
                 Assert.Equal(22.5, await source.GetAbsolutePowerAsync());
                 await Ui.WaitUntil(() => sub.AbsolutePower == 22.5);
                 Assert.Empty(dialogs.Errors);
+
+                // The power text follows a new absolute power.
+                var shown = new List<string>();
+                sub.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(sub.FormattedPowerString)) shown.Add(sub.FormattedPowerString); };
+                sub.UpdateState(new SourceSubModuleStateUpdate(sub.Index, double.NaN, ESourceState.On, 23));
+                Assert.Equal("23.0 dBm", shown.Last());
             }, xcs);
         }
     }

@@ -102,8 +102,10 @@ namespace XNDashboard.Tests
 
             sx8.NewAddress = "x";
             Assert.True(sx8.HasErrors);
+            Assert.False(sx8.ChangeAddressCommand.CanExecute(null));
             sx8.NewAddress = "30";
             Assert.False(sx8.HasErrors);
+            Assert.True(sx8.ChangeAddressCommand.CanExecute(null));
 
             await ChangeAddressAsync(sx8, "31");
             Assert.Equal(new[] { "Could not change GPIB address." }, dialogs.Errors);

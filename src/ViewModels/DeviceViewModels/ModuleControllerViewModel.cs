@@ -50,7 +50,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
         private ModuleViewModelFactory moduleViewModelFactory;
 
         // List to keep track of what modules have operations in progress
-        List<IModule> modulesWithOperationInProgress;
+        List<IModule> modulesWithOperationInProgress = new List<IModule>();
 
         public ModuleControllerViewModel(IModuleController moduleController, IPopOutManagerService popOutService, IDialogService dialogService) : base(moduleController, popOutService, dialogService)
         {
@@ -85,8 +85,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
             this.Messenger.Register<ModuleOperationStartedMessage>(this, (r, m) => ((ModuleControllerViewModel)r).HandleModuleOperationStartedMessage(m));    // Module operation started
             this.Messenger.Register<ModuleOperationFinishedMessage>(this, (r, m) => ((ModuleControllerViewModel)r).HandleModuleOperationFinishedMessage(m)); // Module operation finished
             // Registration ties this instance to the messenger; the handlers read
-            // modulesWithOperationInProgress, which stays null until the first successful
-            // RefreshAsync.
+            // modulesWithOperationInProgress, which each successful RefreshAsync starts anew.
             this.Messenger.Register<ModuleOperationErrorMessage>(this, (r, m) => ((ModuleControllerViewModel)r).HandleModuleOperationErrorMessage(m));   // Module operation error
         }
 

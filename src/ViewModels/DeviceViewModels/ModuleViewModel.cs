@@ -224,8 +224,6 @@ namespace XNDashboard.ViewModels.DeviceViewModels
             {
                 channel.Dispose();
             }
-            // Channels are cleared but commons are not. The commons remain in the collection after
-            // Dispose.
             channels.Clear();
             ActiveChannel = -1;
 
@@ -233,6 +231,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
             {
                 common.Dispose();
             }
+            commons.Clear();
             ActiveCommon = -1;
         }
 

@@ -404,14 +404,15 @@ namespace XNDashboard.ViewModels.DeviceViewModels
 
         private void HandleNewOPMModuleSettingsMessage( NewOPMModuleSettingsMessage message )
         {
-            // Any settings message clears this flag, since the message is not filtered by meter or
-            // index.
-            ChangingDetectorSettings = false;
+            if( message.OPM == opm && message.Index == Index )
+            {
+                ChangingDetectorSettings = false;
 
-            Wavelength = message.Wavelength;
-            ReadingMode = message.ReadingMode;
-            AveragingTime = message.AveragingTime;
-            Resolution = message.Resolution;
+                Wavelength = message.Wavelength;
+                ReadingMode = message.ReadingMode;
+                AveragingTime = message.AveragingTime;
+                Resolution = message.Resolution;
+            }
         }
 
         private void HandleOPMModuleOperationStartedMessage( OPMModuleOperationStartedMessage message )

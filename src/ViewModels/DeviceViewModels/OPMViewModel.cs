@@ -273,6 +273,6 @@ namespace XNDashboard.ViewModels.DeviceViewModels
         private int activeModuleIndex;
         private Task realTimeTask;
         private SemaphoreSlim hardwareLock;
-        private List<int> modulesWithOperationInProgress;
+        private List<int> modulesWithOperationInProgress = new List<int>();
     }
 }

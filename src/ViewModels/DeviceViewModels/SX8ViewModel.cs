@@ -78,8 +78,9 @@ namespace XNDashboard.ViewModels.DeviceViewModels
                 {
                     base.IsBusy = value;
                     // Chains to the switch override, which also updates the modules, then
-                    // refreshes the command-set button.
+                    // refreshes the command-set and change-address buttons.
                     ChangeCommandSetCommand.NotifyCanExecuteChanged();
+                    ChangeAddressCommand.NotifyCanExecuteChanged();
                 }
             }
         }
@@ -124,9 +125,9 @@ namespace XNDashboard.ViewModels.DeviceViewModels
                             ChangingAddress = true;
                             IsBusy = true;
 
-                            // int.Parse throws on empty or non-numeric text. The exception is
-                            // caught, so an invalid address only shows the error dialog. The 1 to
-                            // 30 range check only sets errors and does not block the command.
+                            // int.Parse throws on empty text. The exception is caught, so it
+                            // only shows the error dialog. Text that fails the number or 1 to 30
+                            // range check disables the command.
                             await sx8.SetGPIBAddressAsync(int.Parse(NewAddress));
                             GPIBAddress = await sx8.GetGPIBAddressAsync();
                         }
@@ -143,7 +144,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
                         IsBusy = false;
                         ChangingAddress = false;
                     },
-                    () => !IsBusy);
+                    () => !IsBusy && !HasErrors);
 
                 return changeAddressCommand;
             }

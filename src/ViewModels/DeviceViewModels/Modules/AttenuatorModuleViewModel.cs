@@ -40,6 +40,8 @@ internal class AttenuatorModuleViewModel : ModuleViewModel, IModuleWithWavelengt
         IDialogService dialogService) : base(attenuatorModule, hardwareLock, dialogService)
     {
         this.attenuatorModule = attenuatorModule;
+        MinimumWavelength = attenuatorModule.MinimumWavelength;
+        MaximumWavelength = attenuatorModule.MaximumWavelength;
         newSettings = new NewAttenuatorModuleSettingsViewModel(attenuatorModule, hardwareLock, dialogService);
 
         // Every instance receives every broadcast message, so each handler compares message.Module

@@ -224,6 +224,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
             {
                 common.Dispose();
             }
+            this.commons.Clear();
             this.ActiveCommon = -1;
         }
 

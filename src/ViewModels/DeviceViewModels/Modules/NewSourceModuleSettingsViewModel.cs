@@ -98,14 +98,14 @@ internal class NewSourceModuleSettingsViewModel : NewSettingsViewModel<SourceSub
 
     public override void LoadSettings(SourceSubModuleSettings settings)
     {
-        // The "#.##" format turns 0 into an empty string, which then fails the required check.
-        Power = settings.Power.ToString("#.##");
-        Temperature = settings.Temperature?.ToString("#.##");
+        // Written with the invariant culture, in which the entries are parsed.
+        Power = settings.Power.ToString("0.##", CultureInfo.InvariantCulture);
+        Temperature = settings.Temperature?.ToString("0.##", CultureInfo.InvariantCulture);
     }
 
     protected override async Task ApplySettingsAsync()
     {
-        if (!double.TryParse(Power, out var power)) throw new ArgumentException("PowerLevel must be a number.");
+        if (!double.TryParse(Power, CultureInfo.InvariantCulture, out var power)) throw new ArgumentException("PowerLevel must be a number.");
 
         if (AbsolutePowerMode)
         {
@@ -115,6 +115,11 @@ internal class NewSourceModuleSettingsViewModel : NewSettingsViewModel<SourceSub
         {
             await subModule.SetPowerLevelAsync(power);
         }
+
+        if (subModule is SourceSubModuleWithTemperatureControl temperatureControlledSubModule)
+        {
+            await temperatureControlledSubModule.SetTemperatureAsync(double.Parse(Temperature, CultureInfo.InvariantCulture));
+        }
     }
 
     protected override SourceSubModuleSettings GetAppliedModuleSettings()
@@ -122,8 +127,7 @@ internal class NewSourceModuleSettingsViewModel : NewSettingsViewModel<SourceSub
         // An empty temperature is sent as 0 so that parsing does not fail.
         var temperatureString = string.IsNullOrEmpty(Temperature) ? "0" : Temperature;
 
-        // Parsed with the invariant culture, whereas validation and ApplySettingsAsync use the
-        // current culture.
+        // Parsed with the invariant culture, as in validation and ApplySettingsAsync.
         return new SourceSubModuleSettings(double.Parse(Power, CultureInfo.InvariantCulture),
             double.Parse(temperatureString, CultureInfo.InvariantCulture));
     }
@@ -148,15 +152,14 @@ internal class NewSourceModuleSettingsViewModel : NewSettingsViewModel<SourceSub
             return;
         }
 
-        if (!double.TryParse(Power, out var power))
+        if (!double.TryParse(Power, CultureInfo.InvariantCulture, out var power))
         {
             AddError("Power", "PowerLevel must be a number.");
             return;
         }
 
-        // The 0..100 range is checked in both modes, although the dBm placeholder shows 20.00 -
-        // 24.50.
-        if (power is < 0 or > 100)
+        // 0..100 in percent; in dBm the range the placeholder shows, 20.00 - 24.50.
+        if (AbsolutePowerMode ? power is < 20 or > 24.5 : power is < 0 or > 100)
         {
             AddError("Power", "PowerLevel out of range.");
             return;
@@ -181,7 +184,7 @@ internal class NewSourceModuleSettingsViewModel : NewSettingsViewModel<SourceSub
             return;
         }
 
-        if (!double.TryParse(Temperature, out var power))
+        if (!double.TryParse(Temperature, CultureInfo.InvariantCulture, out var power))
         {
             AddError("Temperature", "Temperature must be a number.");
             return;

@@ -110,7 +110,11 @@ internal class SourceSubModuleViewModel : ModuleViewModel, IModuleWithSettings<S
     public double AbsolutePower
     {
         get => absolutePower;
-        private set => SetProperty(ref absolutePower, value);
+        private set
+        {
+            SetProperty(ref absolutePower, value);
+            OnPropertyChanged("FormattedPowerString");
+        }
     }
 
     /// <summary>
