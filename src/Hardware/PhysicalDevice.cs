@@ -117,8 +117,8 @@ namespace XNDashboard.Hardware
         {
             try
             {
-                string device_name = connection!.Query("*IDN?" + Environment.NewLine);
-                return device_name.Contains(Name);
+                string identification = connection!.Query("*IDN?" + Environment.NewLine);
+                return identification.Contains(Name);
             }
             catch (Exception)
             {

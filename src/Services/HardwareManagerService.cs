@@ -96,10 +96,10 @@ namespace XNDashboard.Services
             var status = EAddDeviceManuallyStatus.Failure;
             IDevice device = null;
 
-            var alreadyExistingDivice = devices.FirstOrDefault(alreadyExistingDevice => alreadyExistingDevice.Address == ipAddress);
-            if (alreadyExistingDivice != null)
+            var existingDevice = devices.FirstOrDefault(alreadyExistingDevice => alreadyExistingDevice.Address == ipAddress);
+            if (existingDevice != null)
             {
-                device = alreadyExistingDivice;
+                device = existingDevice;
                 status = EAddDeviceManuallyStatus.DeviceAlreadyExists;
             }
             else

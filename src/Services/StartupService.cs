@@ -47,12 +47,12 @@ namespace XNDashboard.Services
                     }
                     catch (System.Exception)
                     {
-                        stationSettings.RemovedDeviceFromStation(serialNumber);
+                        stationSettings.RemoveDeviceFromStation(serialNumber);
                     }
                 }
                 else
                 {
-                    stationSettings.RemovedDeviceFromStation(serialNumber);
+                    stationSettings.RemoveDeviceFromStation(serialNumber);
                 }
             }
         }

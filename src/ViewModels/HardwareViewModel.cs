@@ -157,7 +157,7 @@ namespace XNDashboard.ViewModels
                                 {
                                     // A removed device is also dropped from the station's
                                     // remembered list.
-                                    stationSettings.RemovedDeviceFromStation(Devices[i].SerialNumber);
+                                    stationSettings.RemoveDeviceFromStation(Devices[i].SerialNumber);
                                     Devices.Remove(Devices[i]);
                                 }
                             }
@@ -399,7 +399,7 @@ namespace XNDashboard.ViewModels
 
         private void HandleDeviceDisconnectedMessage(DeviceDisconnectedMessage message)
         {
-            stationSettings.RemovedDeviceFromStation(message.Device.SerialNumber);
+            stationSettings.RemoveDeviceFromStation(message.Device.SerialNumber);
         }
         #endregion
     }

@@ -54,7 +54,7 @@ namespace XNDashboard.Tests
             Assert.Equal(new[] { "A", "B", "C" }, station.StationDevices);
             Assert.Equal(2, counter.Saves);
 
-            station.RemovedDeviceFromStation("unknown");
+            station.RemoveDeviceFromStation("unknown");
             Assert.Equal(2, counter.Saves);
 
             station.RemoveAllDevicesFromStation();

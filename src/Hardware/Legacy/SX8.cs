@@ -123,21 +123,21 @@ namespace XNDashboard.Hardware.Legacy
             }
 
             // read switch module(s)
-            string recieve = connection.Query("CFG:SWT:NUM?" + Environment.NewLine);
+            string reply = connection.Query("CFG:SWT:NUM?" + Environment.NewLine);
             // A non-numeric reply leaves the device initialized with zero modules.
-            if (int.TryParse(recieve, out int num_sw_mode))
+            if (int.TryParse(reply, out int numberOfSwitchModules))
             {
                 // Switch modules are numbered from 1 on the device.
-                for (int i = 1; i <= num_sw_mode; i++)
+                for (int i = 1; i <= numberOfSwitchModules; i++)
                 {
-                    recieve = connection.Query("CFG:SWT" + i.ToString() + ":END?" + Environment.NewLine);
+                    reply = connection.Query("CFG:SWT" + i.ToString() + ":END?" + Environment.NewLine);
                     // Unlike the count query, a non-numeric reply here throws and leaves
                     // IsInitialized unset.
-                    int num_sw_ch = int.Parse(recieve);
+                    int numberOfChannels = int.Parse(reply);
 
                     // Every module shares this connection object, so replacing the connection
                     // requires rebuilding the modules.
-                    modules.Add(new LegacySwitchModule(i, 1, num_sw_ch, connection));
+                    modules.Add(new LegacySwitchModule(i, 1, numberOfChannels, connection));
                 }
             }
 

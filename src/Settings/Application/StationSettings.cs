@@ -65,10 +65,10 @@ namespace XNDashboard.Settings.Application
         }
 
         /// <summary>
-        /// Removed a device from the list of stored devices
+        /// Removes a device from the list of stored devices
         /// </summary>
         /// <param name="deviceSerialNumber">Number that identifies the device</param>
-        public void RemovedDeviceFromStation(string deviceSerialNumber)
+        public void RemoveDeviceFromStation(string deviceSerialNumber)
         {
             // Serials that are not in the list are ignored without notifying.
             if (stationDevices.Contains(deviceSerialNumber))

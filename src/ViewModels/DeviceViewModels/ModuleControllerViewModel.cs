@@ -69,7 +69,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
             // Progress<T> posts callbacks to the context captured here, so build this view model
             // on the UI thread if the handlers touch bound collections.
             this.exceptionProgress = new Progress<Exception>(this.HandleExceptionUpdate);
-            this.stateProgress = new Progress<IReadOnlyList<IModuleStateUpdate>>(this.HandeNewStateUpdate);
+            this.stateProgress = new Progress<IReadOnlyList<IModuleStateUpdate>>(this.HandleNewStateUpdate);
 
             PropertyChanged += this.ModuleControllerViewModel_PropertyChanged;
 
@@ -260,7 +260,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
         /// Relies on states being in module order and holding at least NumberOfModules entries; a
         /// short list throws ArgumentOutOfRangeException.
         /// </summary>
-        private void HandeNewStateUpdate(IReadOnlyList<IModuleStateUpdate> states)
+        private void HandleNewStateUpdate(IReadOnlyList<IModuleStateUpdate> states)
         {
             for(int i = 0; i < this.moduleController.NumberOfModules; i++)
             {

@@ -38,7 +38,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
             // Progress callbacks are raised on the context that created them, so the constructor
             // should run on the UI thread for module updates to reach the UI safely.
             exceptionProgress = new Progress<Exception>( HandleExceptionUpdate );
-            readingsProgress = new Progress<List<double>>( HandeNewResultsUpdate );
+            readingsProgress = new Progress<List<double>>( HandleNewResultsUpdate );
 
             PropertyChanged += OPMViewModel_PropertyChanged;
 
@@ -165,7 +165,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
             Messenger.Send( new ErrorMessage( value ) );
         }
 
-        private void HandeNewResultsUpdate( List<double> values )
+        private void HandleNewResultsUpdate( List<double> values )
         {
             // Expects at least as many values and modules as the meter reports; fewer throw an
             // index error.

@@ -84,7 +84,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
                 }
             }
         }
-        #region Vs3 Specfic Properties
+        #region SX8 Specific Properties
         /// <summary>
         /// Label text depends on IsGPIBConnection; the true case shows the plain "Address:" label.
         /// </summary>

@@ -184,7 +184,7 @@ internal class NewSourceModuleSettingsViewModel : NewSettingsViewModel<SourceSub
             return;
         }
 
-        if (!double.TryParse(Temperature, CultureInfo.InvariantCulture, out var power))
+        if (!double.TryParse(Temperature, CultureInfo.InvariantCulture, out _))
         {
             AddError("Temperature", "Temperature must be a number.");
             return;

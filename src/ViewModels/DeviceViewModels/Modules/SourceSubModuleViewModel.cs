@@ -50,9 +50,9 @@ internal class SourceSubModuleViewModel : ModuleViewModel, IModuleWithSettings<S
         Index = sourceSubModule.Index;
         Fiber = sourceSubModule.Fiber;
         // Only discrete submodules report a wavelength; other submodules show 0.
-        if (sourceSubModule is IDiscreteSourceSubModule devd)
+        if (sourceSubModule is IDiscreteSourceSubModule discreteSubModule)
         {
-            Wavelength = devd.Wavelength;
+            Wavelength = discreteSubModule.Wavelength;
         }
         else
         {
@@ -211,9 +211,9 @@ internal class SourceSubModuleViewModel : ModuleViewModel, IModuleWithSettings<S
 
     #region Methods
 
-    public async Task Toggle(bool _enable)
+    public async Task Toggle(bool enable)
     {
-        if (_enable)
+        if (enable)
             await sourceSubModule.TurnOnSourceAsync();
         else
             await sourceSubModule.TurnOffSourceAsync();
