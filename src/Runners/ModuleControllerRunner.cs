@@ -130,9 +130,8 @@ namespace XNDashboard.Runners
         {
             var index = module.Index;
             var activeState = await module.GetPolarizationStateAsync(cancellationToken);
-            var wavePositions = (List<double>)null;
 
-            return new PolarizationModuleStateUpdate(index, activeState, wavePositions);
+            return new PolarizationModuleStateUpdate(index, activeState, null);
         }
 
         /// <summary>

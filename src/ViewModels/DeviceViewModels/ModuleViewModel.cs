@@ -152,14 +152,10 @@ namespace XNDashboard.ViewModels.DeviceViewModels
                 await switchDevice.ChangeModuleChannelAsync(Index, channel, CancellationToken.None);
                 // The channel is read back after switching. ActiveChannel then shows what the
                 // device reports, not what was requested.
-                int activeChannel = await switchDevice.GetModuleChannelAsync(Index, CancellationToken.None);
-
-                ActiveChannel = activeChannel;
+                ActiveChannel = await switchDevice.GetModuleChannelAsync(Index, CancellationToken.None);
             }
-            catch (Exception exception)
+            catch (Exception)
             {
-                _ = exception;
-
                 // -1 marks the active channel as unknown after a failure. Dispose uses the same
                 // value.
                 ActiveChannel = -1;
@@ -183,14 +179,10 @@ namespace XNDashboard.ViewModels.DeviceViewModels
             try
             {
                 await switchDevice.ChangeModuleCommonAsync(Index, common, CancellationToken.None);
-                int activeCommon = await switchDevice.GetModuleCommonAsync(Index, CancellationToken.None);
-
-                ActiveCommon = activeCommon;
+                ActiveCommon = await switchDevice.GetModuleCommonAsync(Index, CancellationToken.None);
             }
-            catch (Exception exception)
+            catch (Exception)
             {
-                _ = exception;
-
                 ActiveCommon = -1;
 
                 await dialogService.ShowErrorAsync($"Failed to switch to common {common}.");
@@ -211,11 +203,9 @@ namespace XNDashboard.ViewModels.DeviceViewModels
         /// </summary>
         public async Task RefreshAsync()
         {
-            int channel = await switchDevice.GetModuleChannelAsync(Index, CancellationToken.None);
-            ActiveChannel = channel;
+            ActiveChannel = await switchDevice.GetModuleChannelAsync(Index, CancellationToken.None);
 
-            int common = await switchDevice.GetModuleCommonAsync(Index, CancellationToken.None);
-            ActiveCommon = common;
+            ActiveCommon = await switchDevice.GetModuleCommonAsync(Index, CancellationToken.None);
         }
 
         public void Dispose()

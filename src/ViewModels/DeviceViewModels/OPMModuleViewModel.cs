@@ -315,7 +315,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
                 // Steps through mW, µW, nW. For example 0.00005 W gives 0.05 mW, then 50 µW, and
                 // stops at µW. Values below 0.1 nW stay in nW, and zero or negative values always
                 // end in nW.
-                for( int i = 0; i <= 2; ++i )
+                for( int i = 0; i <= ( int )EWattUnit.Nanowatt; ++i )
                 {
                     wattUnit = ( EWattUnit )i;
 
@@ -332,7 +332,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
                 // A unit with a higher enum value means a smaller power, so a smaller unit
                 // replaces the minimum outright. Values are compared by number only when the units
                 // match.
-                if( CurrentMinimumValue == null || ( ( int )minimumValueWattUnit < ( int )wattUnit ) || ( minimumValueWattUnit == wattUnit && CurrentValue < CurrentMinimumValue ) )
+                if( CurrentMinimumValue == null || ( minimumValueWattUnit < wattUnit ) || ( minimumValueWattUnit == wattUnit && CurrentValue < CurrentMinimumValue ) )
                 {
                     minimumValueWattUnit = wattUnit;
                     CurrentMinimumValue = CurrentValue;
@@ -340,7 +340,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
                 }
 
                 // A larger unit, meaning a lower enum value, replaces the maximum outright.
-                if( CurrentMaximumValue == null || ( ( int )maximumValueWattUnit > ( int )wattUnit ) || ( maximumValueWattUnit == wattUnit && CurrentValue > CurrentMaximumValue ) )
+                if( CurrentMaximumValue == null || ( maximumValueWattUnit > wattUnit ) || ( maximumValueWattUnit == wattUnit && CurrentValue > CurrentMaximumValue ) )
                 {
                     maximumValueWattUnit = wattUnit;
                     CurrentMaximumValue = CurrentValue;

@@ -109,8 +109,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
 
                 try
                 {
-                    IPAddress iPAddress = await opm.GetIPAddressAsync();
-                    IPAddress = iPAddress.ToString();
+                    IPAddress = ( await opm.GetIPAddressAsync() ).ToString();
                 }
                 catch( UnexpectedDeviceResponseException )
                 {

@@ -25,9 +25,8 @@ namespace XNDashboard.ViewModels.DeviceViewModels
         public override async Task RefreshAsync()
         {
             await rlm.RefreshAsync();
-            var ipAddress = await rlm.GetIPAddressAsync();
             // Stored as text because IPAddress is a string property.
-            IPAddress = ipAddress.ToString();
+            IPAddress = (await rlm.GetIPAddressAsync()).ToString();
         }
     }
 }

@@ -29,8 +29,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels
 
             try
             {
-                IPAddress iPAddress = await osx.GetIPAddressAsync();
-                IPAddress = iPAddress.ToString();
+                IPAddress = ( await osx.GetIPAddressAsync() ).ToString();
             }
             catch( UnexpectedDeviceResponseException )
             {

@@ -194,8 +194,7 @@ internal class AttenuatorModuleViewModel : ModuleViewModel, IModuleWithWavelengt
 
             // The value is read back from the module instead of using the target, so the display
             // shows what the hardware actually reached.
-            var newAttenuation = await attenuatorModule.GetAttenuationAsync();
-            CurrentAttenuation = newAttenuation;
+            CurrentAttenuation = await attenuatorModule.GetAttenuationAsync();
 
             Messenger.Send(new ModuleOperationFinishedMessage(attenuatorModule, EModuleOperation.Attenuate));
             NewSettings.UpdateModuleOperationInProgress(false);
@@ -219,8 +218,7 @@ internal class AttenuatorModuleViewModel : ModuleViewModel, IModuleWithWavelengt
     {
         UpdateRefreshOperationInProgress(true);
 
-        var wavelength = await attenuatorModule.GetWavelengthAsync();
-        CurrentWavelength = wavelength;
+        CurrentWavelength = await attenuatorModule.GetWavelengthAsync();
 
         UpdateRefreshOperationInProgress(false);
     }

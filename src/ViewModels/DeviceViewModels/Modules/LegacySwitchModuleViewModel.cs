@@ -143,8 +143,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
                             // The channel is read back after switching, so the display shows what
                             // the device reports rather than what was requested.
                             await this.switchDevice.ChangeModuleChannelAsync(this.Index, channel);
-                            int activeChannel = await this.switchDevice.GetModuleChannelAsync(this.Index);
-                            this.ActiveChannel = activeChannel;
+                            this.ActiveChannel = await this.switchDevice.GetModuleChannelAsync(this.Index);
                         }
                         catch (Exception)
                         {
@@ -176,8 +175,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
                         try
                         {
                             await this.switchDevice.ChangeModuleCommonAsync(this.Index, common);
-                            int activeCommon = await this.switchDevice.GetModuleCommonAsync(this.Index);
-                            this.ActiveCommon = activeCommon;
+                            this.ActiveCommon = await this.switchDevice.GetModuleCommonAsync(this.Index);
                         }
                         catch (Exception)
                         {
@@ -194,11 +192,9 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
 
         public async Task RefreshAsync()
         {
-            int channel = await this.switchDevice.GetModuleChannelAsync(this.Index);
-            this.ActiveChannel = channel;
+            this.ActiveChannel = await this.switchDevice.GetModuleChannelAsync(this.Index);
 
-            int common = await this.switchDevice.GetModuleCommonAsync(this.Index);
-            this.ActiveCommon = common;
+            this.ActiveCommon = await this.switchDevice.GetModuleCommonAsync(this.Index);
         }
 
         /// <summary>

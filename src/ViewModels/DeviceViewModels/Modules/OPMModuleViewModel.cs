@@ -263,13 +263,13 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
                 // Minimum and maximum are kept in their own units, so a smaller unit counts as a
                 // lower value whatever its number; values are compared directly only when the
                 // units match.
-                if (CurrentMinimumValue == null || (int)wattUnit > (int)minimumValueWattUnit || (minimumValueWattUnit == wattUnit && CurrentValue < CurrentMinimumValue))
+                if (CurrentMinimumValue == null || wattUnit > minimumValueWattUnit || (minimumValueWattUnit == wattUnit && CurrentValue < CurrentMinimumValue))
                 {
                     minimumValueWattUnit = wattUnit;
                     CurrentMinimumValue = CurrentValue;
                     NotifyPropertyChanged(nameof(MinimumValueReadingModeUnit));
                 }
-                if (CurrentMaximumValue == null || (int)wattUnit < (int)maximumValueWattUnit || (maximumValueWattUnit == wattUnit && CurrentValue > CurrentMaximumValue))
+                if (CurrentMaximumValue == null || wattUnit < maximumValueWattUnit || (maximumValueWattUnit == wattUnit && CurrentValue > CurrentMaximumValue))
                 {
                     maximumValueWattUnit = wattUnit;
                     CurrentMaximumValue = CurrentValue;
@@ -312,17 +312,13 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
         {
             UpdateRefreshOperationInProgress(true);
 
-            var readingMode = await opmModule.GetReadingModeAsync();
-            ReadingMode = readingMode;
+            ReadingMode = await opmModule.GetReadingModeAsync();
 
-            int currentWavelength = await opmModule.GetWavelengthAsync();
-            CurrentWavelength = currentWavelength;
+            CurrentWavelength = await opmModule.GetWavelengthAsync();
 
-            double averagingTime = await opmModule.GetAveragingTimeAsync();
-            AveragingTime = averagingTime;
+            AveragingTime = await opmModule.GetAveragingTimeAsync();
 
-            var resolution = await opmModule.GetResolutionAsync();
-            Resolution = resolution;
+            Resolution = await opmModule.GetResolutionAsync();
 
             UpdateRefreshOperationInProgress(false);    
         }
@@ -423,13 +419,13 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
                 }
                 CurrentValue = value;
                 NotifyPropertyChanged(nameof(ReadingModeUnit));
-                if (CurrentMinimumValue == null || (int)wattUnit > (int)minimumValueWattUnit || (minimumValueWattUnit == wattUnit && CurrentValue < CurrentMinimumValue))
+                if (CurrentMinimumValue == null || wattUnit > minimumValueWattUnit || (minimumValueWattUnit == wattUnit && CurrentValue < CurrentMinimumValue))
                 {
                     minimumValueWattUnit = wattUnit;
                     CurrentMinimumValue = CurrentValue;
                     NotifyPropertyChanged(nameof(MinimumValueReadingModeUnit));
                 }
-                if (CurrentMaximumValue == null || (int)wattUnit < (int)maximumValueWattUnit || (maximumValueWattUnit == wattUnit && CurrentValue > CurrentMaximumValue))
+                if (CurrentMaximumValue == null || wattUnit < maximumValueWattUnit || (maximumValueWattUnit == wattUnit && CurrentValue > CurrentMaximumValue))
                 {
                     maximumValueWattUnit = wattUnit;
                     CurrentMaximumValue = CurrentValue;

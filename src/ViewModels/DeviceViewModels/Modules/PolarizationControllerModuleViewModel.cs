@@ -29,12 +29,11 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
             Index = module.Index;
             waveplates = new List<double>();
             states = new ObservableCollection<PolarizationStateViewModel>();
-            var names = Enum.GetValues(typeof(EPolarizationState));
             // One child per enum value, in enum order. Each child subscribes to this view model's
             // PropertyChanged, so it needs disposing to unsubscribe.
-            foreach (EPolarizationState name in names)
+            foreach (EPolarizationState state in Enum.GetValues(typeof(EPolarizationState)))
             {
-                states.Add(new PolarizationStateViewModel(this, name));
+                states.Add(new PolarizationStateViewModel(this, state));
             }
         }
 
@@ -98,8 +97,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
                         await module.SetPolarizationStateAsync(newState);
                         // The state is read back from the module, so ActiveState shows what the
                         // hardware reports rather than what was requested.
-                        var state = await module.GetPolarizationStateAsync();
-                        ActiveState = state;
+                        ActiveState = await module.GetPolarizationStateAsync();
                         Messenger.Send(new ModuleOperationFinishedMessage(module, EModuleOperation.SwitchToPolarizationState));
                     }
                     catch (Exception ex)
@@ -134,8 +132,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
         public async override Task RefreshAsync()
         {
             UpdateRefreshOperationInProgress(true);
-            var state = await module.GetPolarizationStateAsync();
-            ActiveState = state;
+            ActiveState = await module.GetPolarizationStateAsync();
             UpdateRefreshOperationInProgress(false);
         }
 
@@ -212,8 +209,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
         {
             if (e.PropertyName == nameof(PolarizationControllerModuleViewModel.ActiveState))
             {
-                var ActiveState = parent!.ActiveState;
-                IsActiveState = ActiveState == State;
+                IsActiveState = parent!.ActiveState == State;
             }
         }
 
@@ -224,8 +220,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
             get => state;
             private set
             {
-                var overload = value;
-                SetProperty(ref state, overload);
+                SetProperty(ref state, value);
             }
         }
 

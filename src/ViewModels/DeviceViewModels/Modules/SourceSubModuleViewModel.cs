@@ -226,12 +226,10 @@ internal class SourceSubModuleViewModel : ModuleViewModel, IModuleWithSettings<S
         // for them.
         if (parentModule.Type != ESourceModuleType.XallXTMContinuous)
         {
-            var devPowerLevel = await sourceSubModule.GetPowerLevelAsync();
-            PowerLevel = devPowerLevel;
+            PowerLevel = await sourceSubModule.GetPowerLevelAsync();
         }
 
-        var absPower = await sourceSubModule.GetAbsolutePowerAsync();
-        AbsolutePower = absPower;
+        AbsolutePower = await sourceSubModule.GetAbsolutePowerAsync();
     }
 
     public override void RefreshCommands()

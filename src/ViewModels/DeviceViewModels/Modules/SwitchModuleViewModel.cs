@@ -123,8 +123,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
                         await switchModule.ChangeChannelAsync(channel);
                         // The channel is read back from the module, so ActiveChannel shows the
                         // hardware position.
-                        var c = await switchModule.GetChannelAsync();
-                        ActiveChannel = c;
+                        ActiveChannel = await switchModule.GetChannelAsync();
                         Messenger.Send(new ModuleOperationFinishedMessage(switchModule, EModuleOperation.ChangingChannel));
                         IsSwitchingChannel = false;
                     }
@@ -161,8 +160,7 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
                     try
                     {
                         await switchModule.ChangeCommonAsync(common);
-                        var c = await switchModule.GetCommonAsync();
-                        ActiveCommon = c;
+                        ActiveCommon = await switchModule.GetCommonAsync();
                         Messenger.Send(new ModuleOperationFinishedMessage(switchModule, EModuleOperation.ChangingCommon));
                         IsSwitchingChannel = false;
                     }
@@ -189,11 +187,8 @@ namespace XNDashboard.ViewModels.DeviceViewModels.Modules
         public async override Task RefreshAsync()
         {
             UpdateRefreshOperationInProgress(true);
-            var channel = await switchModule.GetChannelAsync();
-            ActiveChannel = channel;
-            // The channel variable is reused to hold the common port number.
-            channel = await switchModule.GetCommonAsync();
-            ActiveCommon = channel;
+            ActiveChannel = await switchModule.GetChannelAsync();
+            ActiveCommon = await switchModule.GetCommonAsync();
             UpdateRefreshOperationInProgress(false);
         }
 
